@@ -152,6 +152,45 @@ namespace SyneZo.NetDB.Services
             return await SetProductTestDataInvalid(serialNumber);
         }
         /// <summary>
+        /// 查询测试产品列表
+        /// </summary>
+        /// <param name="queryModel">查询条件：条码包含的内容、测试开始时间范围与分页</param>
+        /// <returns></returns>
+        public async Task<DbResponse<QueryDataList<TestProduct>>> QueryProductionDataList(TestProductQuery queryModel)
+        {
+            using var db = new SqlSugarClient(_config);
+            try
+            {
+                var query = db.Queryable<TestProduct>();
+                if (!string.IsNullOrEmpty(queryModel.SerialNumber))
+                    query = query.Where(it => it.SerialNumber.Contains(queryModel.SerialNumber));
+                // 只保留在时间范围内有测试记录的产品
+                if (queryModel.StartTime.HasValue || queryModel.EndTime.HasValue)
+                {
+                    var testDataQuery = db.Queryable<TestData>();
+                    if (queryModel.StartTime.HasValue)
+                        testDataQuery = testDataQuery.Where(it => it.StartTime >= queryModel.StartTime.Value);
+                    if (queryModel.EndTime.HasValue)
+                        testDataQuery = testDataQuery.Where(it => it.StartTime <= queryModel.EndTime.Value);
+                    var productIds = (await testDataQuery.ToListAsync()).Select(it => it.ProductId).Distinct().ToList();
+                    query = query.Where(it => productIds.Contains(it.Id));
+                }
+
+                var result = new QueryDataList<TestProduct>
+                {
+                    TotalCount = await query.CountAsync()
+                };
+                // 最新的产品在前
+                result.AddRange(await query.OrderByDescending(it => it.Id)
+                                           .ToPageListAsync(queryModel.PageIndex, queryModel.PageSize));
+                return new DbResponse<QueryDataList<TestProduct>>(result);
+            }
+            catch (Exception ex)
+            {
+                return new DbResponse<QueryDataList<TestProduct>>(DbResponseCode.QueryFailed, ex, "数据查询异常");
+            }
+        }
+        /// <summary>
         /// 根据条码查找产品数据
         /// </summary>
         /// <param name="serialNumber"></param>
@@ -393,6 +432,37 @@ namespace SyneZo.NetDB.Services
                 db.Ado.RollbackTran();
 
                 return new DbResponse(DbResponseCode.InsertFailed, ex, "上传结果更新异常");
+            }
+        }
+        /// <summary>
+        /// 按查询条件导出测试数据到Excel：查询与<see cref="QueryProductionDataList"/>相同，写入与<see cref="BatchExportToExcel"/>相同
+        /// </summary>
+        /// <param name="queryModel">查询条件，可仅导出当前页</param>
+        /// <param name="exportFolderPath">导出文件夹路径，为空时使用程序目录下的Export文件夹</param>
+        /// <returns>文件路径</returns>
+        public async Task<DbResponse<string>> ExportToExcel(ExportQueryModel queryModel, string exportFolderPath)
+        {
+            try
+            {
+                if (string.IsNullOrWhiteSpace(exportFolderPath))
+                    exportFolderPath = Path.Combine(AppContext.BaseDirectory, "Export");
+                var products = await QueryProductionDataList(new TestProductQuery
+                {
+                    SerialNumber = queryModel.SerialNumber,
+                    StartTime = queryModel.StartTime,
+                    EndTime = queryModel.EndTime,
+                    PageIndex = queryModel.ExportCurrentPage ? queryModel.PageIndex : 1,
+                    PageSize = queryModel.ExportCurrentPage ? queryModel.PageSize : int.MaxValue
+                });
+                if (products.ResponseCode != DbResponseCode.Success)
+                    return new DbResponse<string>(products.ResponseCode, products.ResponseErrorDetail, products.ResponseInfo);
+                if (!products.ResponseData.Any())
+                    return new DbResponse<string>(DbResponseCode.QueryFailed, new Exception("未查询到符合条件的数据"));
+                return await BatchExportToExcel(products.ResponseData.Select(it => it.SerialNumber), exportFolderPath, queryModel.IncludeDetails);
+            }
+            catch (Exception ex)
+            {
+                return new DbResponse<string>(DbResponseCode.QueryFailed, ex, "数据导出异常");
             }
         }
         /// <summary>
