@@ -1,8 +1,9 @@
 // Stand-in for SqlSugar, which the registry here does not serve: queries, inserts, updates and
 // deletes built from the callers' lambdas, with every value passed as a parameter. Own code written
 // from its callers.
-using System.Collections;
 using System.Linq.Expressions;
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
 
 namespace SqlSugar
 {
@@ -57,8 +58,8 @@ namespace SqlSugar
                 case MethodCallExpression { Method.Name: "Contains", Object: { } text } call when text.Type == typeof(string):
                     return $"instr({ToSql(text)}, {ToSql(call.Arguments[0])}) > 0";
                 case MethodCallExpression { Method.Name: "Contains", Object: { } list } call:
-                    var names = ((IEnumerable)Evaluate(list)).Cast<object>().Select(AddParameter).ToList();
-                    return names.Count == 0 ? "1 = 0" : $"{ToSql(call.Arguments[0])} IN ({string.Join(", ", names)})";
+                    // The whole list is one JSON parameter, so its length is not bound by SQLite's parameter limit.
+                    return $"{ToSql(call.Arguments[0])} IN (SELECT value FROM json_each({AddParameter(JsonSerializer.Serialize(Evaluate(list)))}))";
                 default:
                     throw new NotSupportedException($"Expression not supported: {node}");
             }
@@ -161,7 +162,7 @@ namespace SqlSugar
             var parameters = new Dictionary<string, object>(Parameters) { ["@limit"] = limit, ["@offset"] = offset };
             var orderBy = _orders.Count == 0 ? "" : " ORDER BY " + string.Join(", ", _orders);
             using var command = Ado.CreateCommand(
-                $"SELECT {(Aliases[0] == null ? "*" : Aliases[0] + ".*")} FROM {_from}{WhereSql}{orderBy} LIMIT @limit OFFSET @offset", parameters);
+                $"SELECT * FROM {_from}{WhereSql}{orderBy} LIMIT @limit OFFSET @offset", parameters);
             using var reader = await command.ExecuteReaderAsync();
             var list = new List<T>();
             while (await reader.ReadAsync())
@@ -236,7 +237,7 @@ namespace SqlSugar
         }
 
         /// <summary>Every column but the identity, so the database numbers the row.</summary>
-        private Microsoft.Data.Sqlite.SqliteCommand InsertCommand(T entity, string tail)
+        private SqliteCommand InsertCommand(T entity, string tail)
         {
             var info = EntityInfo.Get(typeof(T));
             var columns = info.Columns.Where(c => !c.Attribute.IsIdentity).ToList();
