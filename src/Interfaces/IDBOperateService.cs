@@ -65,7 +65,7 @@ namespace SyneZo.NetDB.Interfaces
         /// <param name="testDataModel">测试数据模型</param>
         /// <param name="testUpperLimit">设置每个产品SN保留的测试结果记录数量上限，-1表示无限制</param>
         /// <returns>操作结果</returns>
-        Task<DbResponse> AddTestData(TestProductWithData testDataModel, int testUpperLimit = -1, bool isUploaded = false);
+        Task<DbResponse> AddTestData(TestProductWithData testDataModel, int testUpperLimit, bool isUploaded = false);
 
         /// <summary>
         /// 添加测试数据

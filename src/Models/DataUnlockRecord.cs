@@ -18,9 +18,10 @@ namespace SyneZo.NetDB.Models
         public int ProductId { get; set; }
         
         /// <summary>
-        /// Filled by the database's local time when an insert leaves the column out.
+        /// Filled by the database's local time when an insert leaves the column out. An entity
+        /// left unset carries the local time at which it was created.
         /// </summary>
         [SugarColumn(ColumnName = "unlock_time", DefaultValue = "datetime('now', 'localtime')")]
-        public DateTime UnlockTime { get; set; }
+        public DateTime UnlockTime { get; set; } = DateTime.Now;
     }
 }

@@ -16,9 +16,9 @@ namespace SyneZo.NetDB.Models
 
         /// <summary>
         /// A SQLite expression, so a row inserted without this column gets the database's local
-        /// clock time.
+        /// clock time. An entity left unset carries the local time at which it was created.
         /// </summary>
         [SugarColumn(ColumnName = "update_time", DefaultValue = "datetime('now', 'localtime')")]
-        public DateTime UpdateTime { get; set; }
+        public DateTime UpdateTime { get; set; } = DateTime.Now;
     }
 }

@@ -4,7 +4,7 @@ namespace SyneZo.NetDB.Models
 {
     /// <summary>
     /// One row per test run waiting for upload, keyed by product and test data ids. Create time
-    /// defaults to database local time.
+    /// defaults to the local time at which the entity was created.
     /// </summary>
     [SugarTable("upload_queue")]
     [SugarIndex("idx_upload_queue_product_id", nameof(UploadQueue.ProductId), OrderByType.Asc)]
@@ -21,6 +21,6 @@ namespace SyneZo.NetDB.Models
         public int TestDataId { get; set; }
 
         [SugarColumn(ColumnName = "create_time", DefaultValue = "datetime('now', 'localtime')")]
-        public DateTime CreateTime { get; set; }
+        public DateTime CreateTime { get; set; } = DateTime.Now;
     }
 }

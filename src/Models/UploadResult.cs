@@ -4,7 +4,7 @@ namespace SyneZo.NetDB.Models
 {
     /// <summary>
     /// Holds the same product and test data id pair as UploadQueue. Upload time defaults to the
-    /// database's local time when not set.
+    /// local time at which the entity was created when not set.
     /// </summary>
     [SugarTable("upload_result")]
     [SugarIndex("idx_upload_result_product_id", nameof(UploadResult.ProductId), OrderByType.Asc)]
@@ -21,6 +21,6 @@ namespace SyneZo.NetDB.Models
         public int TestDataId { get; set; }
 
         [SugarColumn(ColumnName = "upload_time", DefaultValue = "datetime('now', 'localtime')")]
-        public DateTime UploadTime { get; set; }
+        public DateTime UploadTime { get; set; } = DateTime.Now;
     }
 }

@@ -43,7 +43,7 @@ namespace SyneZo.NetDB.Services
             try
             {
                 var count = await db.Queryable<TestProduct>()
-                .LeftJoin<TestData>((tp, td) => tp.Id == td.ProductId)
+                .InnerJoin<TestData>((tp, td) => tp.Id == td.ProductId)
                 .Where((tp) => tp.SerialNumber == serialNumber)
                 .Select((tp, td) => td.Id)
                 .CountAsync();
@@ -51,7 +51,7 @@ namespace SyneZo.NetDB.Services
             }
             catch (Exception ex)
             {
-                return new DbResponse<int>(DbResponseCode.InsertFailed, ex, "数据查询异常");
+                return new DbResponse<int>(DbResponseCode.QueryFailed, ex, "数据查询异常");
             }
 
         }
@@ -76,7 +76,7 @@ namespace SyneZo.NetDB.Services
             }
             catch (Exception ex)
             {
-                return new DbResponse<int>(DbResponseCode.InsertFailed, ex, "数据查询异常");
+                return new DbResponse<int>(DbResponseCode.QueryFailed, ex, "数据查询异常");
             }
 
         }
@@ -147,9 +147,13 @@ namespace SyneZo.NetDB.Services
                 UnlockTime = DateTime.Now
             };
             // The unlock record is stored before the results are voided. The voiding runs through
-            // the other overload on its own client and transaction.
+            // the other overload on its own client and transaction; if it fails, the record is
+            // removed again so the key can be retried.
             await db.Insertable(record).ExecuteCommandAsync();
-            return await SetProductTestDataInvalid(serialNumber);
+            var res = await SetProductTestDataInvalid(serialNumber);
+            if (!res.IsSuccess)
+                await db.Deleteable<DataUnlockRecord>().Where(it => it.UnlockGuid == unlockGuid && it.ProductId == product.Id).ExecuteCommandAsync();
+            return res;
         }
         /// <summary>
         /// 查询测试产品列表
@@ -272,7 +276,7 @@ namespace SyneZo.NetDB.Services
         /// <param name="testProductWithData">测试产品及测试详情</param>
         /// <param name="testUpperLimit">测试上限</param>
         /// <param name="isUploaded">是否上传</param>
-        public async Task<DbResponse> AddTestData(TestProductWithData testProductWithData, int testUpperLimit = -1, bool isUploaded = false)
+        public async Task<DbResponse> AddTestData(TestProductWithData testProductWithData, int testUpperLimit, bool isUploaded = false)
         {
             using var db = new SqlSugarClient(_config);
             try

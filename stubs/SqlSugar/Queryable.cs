@@ -132,10 +132,14 @@ namespace SqlSugar
 
         public SugarQueryable<T> OrderByDescending(Expression<Func<T, object>> key) => OrderBy(key, OrderByType.Desc);
 
-        public SugarQueryable<T, T2> LeftJoin<T2>(Expression<Func<T, T2, bool>> on)
+        public SugarQueryable<T, T2> LeftJoin<T2>(Expression<Func<T, T2, bool>> on) => Join("LEFT JOIN", on);
+
+        public SugarQueryable<T, T2> InnerJoin<T2>(Expression<Func<T, T2, bool>> on) => Join("INNER JOIN", on);
+
+        private SugarQueryable<T, T2> Join<T2>(string join, Expression<Func<T, T2, bool>> on)
         {
             Aliases = new[] { "t0", "t1" };
-            _from = $"\"{Entity.TableName}\" t0 LEFT JOIN \"{EntityInfo.Get(typeof(T2)).TableName}\" t1 ON {Translate(on)}";
+            _from = $"\"{Entity.TableName}\" t0 {join} \"{EntityInfo.Get(typeof(T2)).TableName}\" t1 ON {Translate(on)}";
             return new SugarQueryable<T, T2>(this);
         }
 
@@ -149,11 +153,9 @@ namespace SqlSugar
         /// <summary>Page pageIndex, counted from 1, of pageSize rows.</summary>
         public Task<List<T>> ToPageListAsync(int pageIndex, int pageSize) => ReadAsync(pageSize, (pageIndex - 1) * pageSize);
 
-        public Task<int> CountAsync() => CountAsync("*");
-
-        internal async Task<int> CountAsync(string column)
+        public async Task<int> CountAsync()
         {
-            using var command = Ado.CreateCommand($"SELECT COUNT({column}) FROM {_from}{WhereSql}", Parameters);
+            using var command = Ado.CreateCommand($"SELECT COUNT(*) FROM {_from}{WhereSql}", Parameters);
             return Convert.ToInt32(await command.ExecuteScalarAsync());
         }
 
@@ -171,7 +173,7 @@ namespace SqlSugar
         }
     }
 
-    /// <summary>A LEFT JOIN of T with T2: lambdas of one parameter see T, of two see both.</summary>
+    /// <summary>A join of T with T2: lambdas of one parameter see T, of two see both.</summary>
     public class SugarQueryable<T, T2> where T : class, new()
     {
         private readonly SugarQueryable<T> _query;
@@ -190,22 +192,17 @@ namespace SqlSugar
             return this;
         }
 
-        public SugarSelectQueryable<T> Select<TResult>(Expression<Func<T, T2, TResult>> selector) => new(_query, _query.Translate(selector));
+        public SugarSelectQueryable<T> Select<TResult>(Expression<Func<T, T2, TResult>> selector) => new(_query);
     }
 
     public class SugarSelectQueryable<T> where T : class, new()
     {
         private readonly SugarQueryable<T> _query;
-        private readonly string _column;
 
-        internal SugarSelectQueryable(SugarQueryable<T> query, string column)
-        {
-            _query = query;
-            _column = column;
-        }
+        internal SugarSelectQueryable(SugarQueryable<T> query) { _query = query; }
 
-        /// <summary>Counts the rows whose selected column is not null.</summary>
-        public Task<int> CountAsync() => _query.CountAsync(_column);
+        /// <summary>Counts the joined rows, whatever the selected column holds.</summary>
+        public Task<int> CountAsync() => _query.CountAsync();
     }
 
     public class InsertableProvider<T> where T : class, new()

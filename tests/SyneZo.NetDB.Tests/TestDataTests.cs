@@ -1,5 +1,7 @@
+using SqlSugar;
 using SyneZo.NetDB.Enums;
 using SyneZo.NetDB.Models;
+using SyneZo.NetDB.Services;
 
 namespace SyneZo.NetDB.Tests
 {
@@ -9,7 +11,7 @@ namespace SyneZo.NetDB.Tests
         public async Task AddTestDataStoresRunsThroughBothOverloads()
         {
             Assert.Equal(DbResponseCode.Success, (await Service.AddTestData(Model("SN1", Day1), -1, false)).ResponseCode);
-            Assert.Equal(DbResponseCode.Success, (await Service.AddTestData(Model("SN1", Day1.AddDays(1)), false, -1)).ResponseCode);
+            Assert.Equal(DbResponseCode.Success, (await Service.AddTestData(Model("SN1", Day1.AddDays(1)))).ResponseCode);
 
             Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM test_product"));
             Assert.Equal(2L, Scalar("SELECT COUNT(DISTINCT guid_id) FROM test_data"));
@@ -112,6 +114,13 @@ namespace SyneZo.NetDB.Tests
             Assert.Equal(DbResponseCode.Success, (await Service.AddUploadResult(entry)).ResponseCode);
             Assert.Empty((await Service.GetUploadQueue()).ResponseData);
             Assert.True((await Service.QueryProductionData("SN1")).ResponseData.TestDatas[0].IsUploaded);
+
+            // A caller's own insert that leaves the time unset still stores the current time.
+            using var db = new SqlSugarClient((await new SQLiteDBService(DbPath).InitializeDB()).ResponseData);
+            await db.Insertable(new UploadQueue { ProductId = 1, TestDataId = 1 }).ExecuteCommandAsync();
+            await db.Insertable(new UploadResult { ProductId = 1, TestDataId = 1 }).ExecuteCommandAsync();
+            Assert.Equal(DateTime.Today, Assert.Single((await Service.GetUploadQueue()).ResponseData).CreateTime.Date);
+            Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM upload_result WHERE upload_time < '2000'"));
         }
     }
 }
