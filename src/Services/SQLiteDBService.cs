@@ -31,10 +31,10 @@ namespace SyneZo.NetDB.Services
                 };
 
                 //检查目录是否存在
-                var directorpath = Path.GetDirectoryName(_databaseFilePath);
-                if (!string.IsNullOrEmpty(directorpath) && !Directory.Exists(directorpath))
+                var directoryPath = Path.GetDirectoryName(_databaseFilePath);
+                if (!string.IsNullOrEmpty(directoryPath) && !Directory.Exists(directoryPath))
                 {
-                    Directory.CreateDirectory(directorpath!);
+                    Directory.CreateDirectory(directoryPath!);
                 }
 
                 // 检查是否需要备份（版本变更或新数据库）

@@ -20,11 +20,11 @@ namespace SyneZo.NetDB.Services
         /// <summary>
         /// 初始化数据库
         /// </summary>
-        /// <param name="_dBService"></param>
+        /// <param name="dbService"></param>
         /// <returns></returns>
-        public async Task<DbResponse> InitializeDB(IDBService _dBService)
+        public async Task<DbResponse> InitializeDB(IDBService dbService)
         {
-            var res = await _dBService.InitializeDB();
+            var res = await dbService.InitializeDB();
             // The config is kept only on success, so a failed initialisation leaves any earlier
             // config in place.
             if (res.IsSuccess)
@@ -310,11 +310,11 @@ namespace SyneZo.NetDB.Services
                     // Only rows still marked "Normal" count toward the limit. Voiding a product's
                     // results through SetProductTestDataInvalid therefore frees its test count
                     // again.
-                    var data = await db.Queryable<TestData>().Where(it => it.ProductId == productId && it.DataStatus == "Normal").CountAsync();
+                    var normalCount = await db.Queryable<TestData>().Where(it => it.ProductId == productId && it.DataStatus == "Normal").CountAsync();
                     // The limit is checked against rows already stored, before this batch is
                     // inserted. Example: with a limit of 3 and 2 Normal rows, a call carrying 3
                     // test entries is accepted, leaving 5.
-                    if (data >= testUpperLimit)
+                    if (normalCount >= testUpperLimit)
                     {
                         // Rolling back here also discards a product row created earlier in this
                         // same transaction.
@@ -325,10 +325,10 @@ namespace SyneZo.NetDB.Services
                 }
 
                 // 2. 处理每个测试数据
-                foreach (var testDatas in testProductWithData.TestDatas)
+                foreach (var testData in testProductWithData.TestDatas)
                 {
                     // 2.1 处理主表
-                    var mainData = testDatas.MainData;
+                    var mainData = testData.MainData;
                     mainData.ProductId = productId; // 设置产品ID
                     // Each saved entry gets a fresh GUID, replacing whatever the caller supplied.
                     // The caller's objects are changed in place.
@@ -336,13 +336,13 @@ namespace SyneZo.NetDB.Services
                     // 插入主表并获取ID
                     int testDataId = await db.Insertable(mainData).ExecuteReturnIdentityAsync();
                     // 2.2 处理明细表
-                    foreach (var detail in testDatas.Details)
+                    foreach (var detail in testData.Details)
                     {
                         // Detail rows need the identity returned by the main-row insert, so the
                         // main row must be written first.
                         detail.TestDataId = testDataId; // 设置主表ID
                     }
-                    await db.Insertable(testDatas.Details).ExecuteCommandAsync();
+                    await db.Insertable(testData.Details).ExecuteCommandAsync();
 
                     // 2.3 处理上传队列
                     if (!isUploaded)
