@@ -34,7 +34,7 @@ namespace SyneZo.NetDB.Services
                 var directoryPath = Path.GetDirectoryName(_databaseFilePath);
                 if (!string.IsNullOrEmpty(directoryPath) && !Directory.Exists(directoryPath))
                 {
-                    Directory.CreateDirectory(directoryPath!);
+                    Directory.CreateDirectory(directoryPath);
                 }
 
                 // 检查是否需要备份（版本变更或新数据库）

@@ -631,7 +631,7 @@ namespace SyneZo.NetDB.Services
                 // seconds do not share a name.
                 var filePath = Path.Combine(exportFolderPath, fileName);
                 MiniExcel.SaveAs(filePath, exportData);
-                return new DbResponse<string>(filePath, "导出成功"); ;
+                return new DbResponse<string>(filePath, "导出成功");
             }
             catch (Exception ex)
             {
